@@ -1,6 +1,7 @@
 using System.Collections.ObjectModel;
 using System.Collections.Generic;
 using System.Linq;
+using SyveRio.Helpers;
 using SyveRio.Models;
 using SyveRio.Services;
 
