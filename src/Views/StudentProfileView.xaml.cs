@@ -5,7 +5,7 @@ namespace SyveRio.Views
     public partial class StudentProfileView : UserControl
     {
         /// <summary>
-        /// Page with an empty layout; it only loads its markup.
+        /// Markup-only view.
         /// </summary>
         public StudentProfileView()
         {

@@ -59,6 +59,17 @@ namespace SyveRio.Tests
             await Db.ResetUserDeviceId(uid);
             Assert.True((await Auth.SignIn(email, "secret1")).Item1);
             Assert.Equal(DeviceIdHelper.GetUniqueDeviceId(), (await Db.GetUserByUid(uid))!.DeviceId);
+
+            // Admins are never bound to a computer; deleted accounts can't sign in at all.
+            await Db.UpdateUserField(uid, "role", "admin");
+            await Db.UpdateUserField(uid, "deviceId", "another-computer");
+            Assert.True((await Auth.SignIn(email, "secret1")).Item1);
+            Assert.Equal("another-computer", (await Db.GetUserByUid(uid))!.DeviceId);
+
+            await Db.DeleteUser(uid);
+            var (deletedOk, deletedMessage) = await Auth.SignIn(email, "secret1");
+            Assert.False(deletedOk);
+            Assert.NotEqual("DEVICE_MISMATCH", deletedMessage);
         }
 
         [Fact]
