@@ -4,17 +4,16 @@ using System.Windows.Input;
 namespace SyveRio.Helpers
 {
     /// <summary>
-    /// A command that runs an action; WPF asks again whether it can run whenever input changes.
+    /// A command that runs an action; it can always run, and CanExecuteChanged follows WPF's
+    /// requery so bound controls refresh with the rest.
     /// </summary>
     public class RelayCommand : ICommand
     {
         private readonly Action _execute;
-        private readonly Func<bool>? _canExecute;
 
-        public RelayCommand(Action execute, Func<bool>? canExecute = null)
+        public RelayCommand(Action execute)
         {
             _execute = execute ?? throw new ArgumentNullException(nameof(execute));
-            _canExecute = canExecute;
         }
 
         public event EventHandler? CanExecuteChanged
@@ -23,7 +22,7 @@ namespace SyveRio.Helpers
             remove => CommandManager.RequerySuggested -= value;
         }
 
-        public bool CanExecute(object? parameter) => _canExecute?.Invoke() ?? true;
+        public bool CanExecute(object? parameter) => true;
 
         public void Execute(object? parameter) => _execute();
     }
@@ -34,12 +33,10 @@ namespace SyveRio.Helpers
     public class RelayCommand<T> : ICommand
     {
         private readonly Action<T> _execute;
-        private readonly Func<T, bool>? _canExecute;
 
-        public RelayCommand(Action<T> execute, Func<T, bool>? canExecute = null)
+        public RelayCommand(Action<T> execute)
         {
             _execute = execute ?? throw new ArgumentNullException(nameof(execute));
-            _canExecute = canExecute;
         }
 
         public event EventHandler? CanExecuteChanged
@@ -48,7 +45,7 @@ namespace SyveRio.Helpers
             remove => CommandManager.RequerySuggested -= value;
         }
 
-        public bool CanExecute(object? parameter) => _canExecute?.Invoke((T)parameter!) ?? true;
+        public bool CanExecute(object? parameter) => true;
 
         public void Execute(object? parameter) => _execute((T)parameter!);
     }

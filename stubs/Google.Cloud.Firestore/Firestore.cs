@@ -210,13 +210,12 @@ namespace Google.Cloud.Firestore
         }
 
         public DocumentReference Reference { get; }
-        public string Id => Reference.Id;
         internal JObject? Data { get; }
         public bool Exists => Data != null;
 
         public T ConvertTo<T>()
         {
-            if (Data == null) throw new InvalidOperationException($"Document {Reference.Parent.Path}/{Id} does not exist.");
+            if (Data == null) throw new InvalidOperationException($"Document {Reference.Parent.Path}/{Reference.Id} does not exist.");
             return (T)Serializer.FromToken(Data, typeof(T))!;
         }
     }
@@ -225,7 +224,6 @@ namespace Google.Cloud.Firestore
     {
         internal QuerySnapshot(IReadOnlyList<DocumentSnapshot> documents) { Documents = documents; }
         public IReadOnlyList<DocumentSnapshot> Documents { get; }
-        public int Count => Documents.Count;
     }
 
     /// <summary>
