@@ -20,31 +20,40 @@ namespace SyveRio.Helpers
             return aes;
         }
 
+        // Keystream is made this many blocks (64 KB) at a time, so a whole served file costs no
+        // more memory than its own buffer.
+        private const int PieceBlocks = 4096;
+
         public static void EncryptDecrypt(byte[] data, int length, long offset)
         {
             if (length <= 0) return;
 
             long firstBlock = offset / 16;
             long lastBlock = (offset + length - 1) / 16;
-            int blockCount = (int)(lastBlock - firstBlock + 1);
-
-            // One counter block per 16 bytes of file, numbered by the block's file position.
-            byte[] counters = new byte[blockCount * 16];
-            for (int b = 0; b < blockCount; b++)
-            {
-                BitConverter.TryWriteBytes(counters.AsSpan(b * 16 + 8, 8), firstBlock + b);
-            }
-
-            byte[] keystream;
-            lock (Cipher)
-            {
-                keystream = Cipher.EncryptEcb(counters, PaddingMode.None);
-            }
-
             int skip = (int)(offset - firstBlock * 16);
-            for (int i = 0; i < length; i++)
+            byte[] counters = new byte[(int)Math.Min(PieceBlocks, lastBlock - firstBlock + 1) * 16];
+            byte[] keystream = new byte[counters.Length];
+
+            int done = 0;
+            for (long block = firstBlock; block <= lastBlock; block += PieceBlocks)
             {
-                data[i] ^= keystream[skip + i];
+                int bytes = (int)Math.Min(PieceBlocks, lastBlock - block + 1) * 16;
+
+                // One counter block per 16 bytes of file, numbered by the block's file position.
+                for (int b = 0; b < bytes / 16; b++)
+                {
+                    BitConverter.TryWriteBytes(counters.AsSpan(b * 16 + 8, 8), block + b);
+                }
+
+                lock (Cipher)
+                {
+                    Cipher.EncryptEcb(counters.AsSpan(0, bytes), keystream, PaddingMode.None);
+                }
+
+                for (int i = block == firstBlock ? skip : 0; i < bytes && done < length; i++)
+                {
+                    data[done++] ^= keystream[i];
+                }
             }
         }
     }

@@ -35,7 +35,8 @@ namespace SyveRio.Helpers
         }
 
         /// <summary>
-        /// The id token, or null when the user cancels or does not answer in time.
+        /// The id token, or null when the user refuses consent or does not answer in time; a wrong
+        /// state, a missing code or a refused token exchange throws, with the user's message.
         /// </summary>
         public async Task<string?> GetGoogleIdToken()
         {
@@ -58,6 +59,8 @@ namespace SyveRio.Helpers
                 var contextTask = listener.GetContextAsync();
                 if (await Task.WhenAny(contextTask, Task.Delay(WaitForUser)) != contextTask)
                 {
+                    // listener.Stop() fails the pending task; observing it keeps the timeout a quiet cancel.
+                    _ = contextTask.ContinueWith(t => _ = t.Exception, TaskContinuationOptions.OnlyOnFaulted);
                     System.Console.WriteLine("[GoogleAuth] No answer from the browser in time.");
                     return null;
                 }
@@ -74,10 +77,15 @@ namespace SyveRio.Helpers
                 await context.Response.OutputStream.WriteAsync(page);
                 context.Response.Close();
 
+                if (error == "access_denied")
+                {
+                    System.Console.WriteLine("[GoogleAuth] The user refused consent.");
+                    return null;
+                }
                 if (error != null || !stateOk || string.IsNullOrEmpty(code))
                 {
                     System.Console.WriteLine($"[GoogleAuth] Sign-in not completed: {error ?? "state or code missing"}");
-                    return null;
+                    throw new InvalidOperationException("لم تكتمل عملية تسجيل الدخول بجوجل. يرجى المحاولة مرة أخرى.");
                 }
 
                 using var http = new HttpClient();
@@ -94,7 +102,7 @@ namespace SyveRio.Helpers
                 if (!response.IsSuccessStatusCode)
                 {
                     System.Console.WriteLine($"[GoogleAuth] Token exchange refused: {body}");
-                    return null;
+                    throw new InvalidOperationException("رفضت جوجل تسجيل الدخول. يرجى المحاولة مرة أخرى.");
                 }
                 return (string?)JObject.Parse(body)["id_token"];
             }

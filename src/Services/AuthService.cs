@@ -61,8 +61,7 @@ namespace SyveRio.Services
             {
                 postBody = $"id_token={Uri.EscapeDataString(idToken)}&providerId=google.com",
                 requestUri = "http://localhost",
-                returnSecureToken = true,
-                returnIdpCredential = true
+                returnSecureToken = true
             });
             if (account == null) return (false, error);
 

@@ -62,6 +62,9 @@ namespace SyveRio.Services
         public string DownloadBaseDir { get; } = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SyveRio", "Downloads");
 
+        // Beside DownloadBaseDir, not in it: LocalHttpServer serves that folder to any page.
+        private string TasksPath => Path.Combine(Path.GetDirectoryName(DownloadBaseDir)!, TasksFileName);
+
         private VideoDownloadService()
         {
             Directory.CreateDirectory(DownloadBaseDir);
@@ -177,10 +180,22 @@ namespace SyveRio.Services
         {
             task.FilePath = Path.Combine(folder, "video.mp4");
             long existing = File.Exists(task.FilePath) ? new FileInfo(task.FilePath).Length : 0;
+            // A file paused on its last chunk, or closed before "completed" was saved, is whole.
+            if (existing > 0 && existing == task.TotalBytes)
+            {
+                task.DownloadedBytes = existing;
+                return;
+            }
 
             using var request = new HttpRequestMessage(HttpMethod.Get, task.Url);
             if (existing > 0) request.Headers.Range = new RangeHeaderValue(existing, null);
             using var response = await Http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, token);
+            // Servers answer 416 to a range that starts at the end: nothing is left to fetch.
+            if (existing > 0 && response.StatusCode == HttpStatusCode.RequestedRangeNotSatisfiable)
+            {
+                task.TotalBytes = task.DownloadedBytes = existing;
+                return;
+            }
             response.EnsureSuccessStatusCode();
 
             // A server that ignores the range sends the whole file again, so it is written anew.
@@ -188,6 +203,8 @@ namespace SyveRio.Services
             long? length = response.Content.Headers.ContentLength;
             task.TotalBytes = length.HasValue ? existing + length.Value : 0;
             task.DownloadedBytes = existing;
+            // Saved now, so a restart mid-download still knows the file and its progress.
+            lock (_lock) SaveTasks();
 
             await using var source = await response.Content.ReadAsStreamAsync(token);
             await using var file = new FileStream(task.FilePath, existing > 0 ? FileMode.Append : FileMode.Create, FileAccess.Write);
@@ -316,12 +333,17 @@ namespace SyveRio.Services
         {
             try
             {
-                string path = Path.Combine(DownloadBaseDir, TasksFileName);
+                string path = TasksPath;
                 if (File.Exists(path))
                 {
                     var list = JsonConvert.DeserializeObject<List<VideoDownloadTask>>(File.ReadAllText(path)) ?? new();
                     // Nothing runs after a restart, so an interrupted download waits to be resumed.
-                    foreach (var t in list.Where(t => t.Status == "downloading")) t.Status = "paused";
+                    // Progress is saved as the download starts; the file on disk tells how far it got.
+                    foreach (var t in list.Where(t => t.Status == "downloading"))
+                    {
+                        t.Status = "paused";
+                        if (File.Exists(t.FilePath)) t.DownloadedBytes = new FileInfo(t.FilePath).Length;
+                    }
                     return list.ToDictionary(t => t.Id);
                 }
             }
@@ -338,7 +360,7 @@ namespace SyveRio.Services
             try
             {
                 Directory.CreateDirectory(DownloadBaseDir);
-                string path = Path.Combine(DownloadBaseDir, TasksFileName);
+                string path = TasksPath;
                 File.WriteAllText(path + ".tmp", JsonConvert.SerializeObject(_tasks.Values.ToList(), Formatting.Indented));
                 File.Move(path + ".tmp", path, true);
             }

@@ -96,31 +96,27 @@ namespace SyveRio.Views
             PlayPauseButton.IsEnabled = false;
         }
 
+        /// <summary>
+        /// The violation paused the video, so playback resumes with the overlay gone.
+        /// </summary>
         private void HideViolation()
         {
             ViolationOverlay.Visibility = Visibility.Collapsed;
             VideoViewControl.Visibility = Visibility.Visible;
             PlayPauseButton.IsEnabled = true;
+            StartPlayback();
+            PlayPauseButton.Content = "⏸️ إيقاف مؤقت";
         }
 
         /// <summary>
-        /// ResetViolation raises no event, so the status is checked again here: the overlay goes
-        /// once no recorder is left.
+        /// A killed process may still be listed for a moment, so no check is made here: a recorder
+        /// still running is set again, with the overlay, by the monitor's next scan.
         /// </summary>
         private void CloseRecordersButton_Click(object sender, RoutedEventArgs e)
         {
             AudioProtectionService.Instance.KillOffendingProcesses();
             AudioProtectionService.Instance.ResetViolation();
-
-            var (isBlocked, message) = AudioProtectionService.Instance.CheckCurrentStatus();
-            if (isBlocked)
-            {
-                ViolationTextBlock.Text = message;
-                return;
-            }
             HideViolation();
-            StartPlayback();
-            PlayPauseButton.Content = "⏸️ إيقاف مؤقت";
         }
 
         private void PlayPauseButton_Click(object sender, RoutedEventArgs e)

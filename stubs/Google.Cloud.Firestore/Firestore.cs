@@ -3,12 +3,14 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
 using Google.Apis.Auth.OAuth2;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace Google.Cloud.Firestore
@@ -86,7 +88,7 @@ namespace Google.Cloud.Firestore
                 {
                     foreach (string file in Directory.GetFiles(Collection.FolderPath, "*.json"))
                     {
-                        var data = JObject.Parse(File.ReadAllText(file));
+                        var data = Serializer.Read(file);
                         if (_filters.All(f => JToken.DeepEquals(data[f.Field] ?? JValue.CreateNull(), f.Value)))
                         {
                             docs.Add(new DocumentSnapshot(Collection.Document(Path.GetFileNameWithoutExtension(file)), data));
@@ -148,7 +150,7 @@ namespace Google.Cloud.Firestore
         {
             lock (FirestoreDb.StoreLock)
             {
-                JObject? data = File.Exists(FilePath) ? JObject.Parse(File.ReadAllText(FilePath)) : null;
+                JObject? data = File.Exists(FilePath) ? Serializer.Read(FilePath) : null;
                 return Task.FromResult(new DocumentSnapshot(this, data));
             }
         }
@@ -173,7 +175,7 @@ namespace Google.Cloud.Firestore
             {
                 if (!File.Exists(FilePath))
                     throw new InvalidOperationException($"NOT_FOUND: No document to update: {Parent.Path}/{Id}");
-                var data = JObject.Parse(File.ReadAllText(FilePath));
+                var data = Serializer.Read(FilePath);
                 foreach (var pair in updates)
                 {
                     data[pair.Key] = Serializer.ToToken(pair.Value);
@@ -238,6 +240,15 @@ namespace Google.Cloud.Firestore
                 .Where(x => x.Name != null)
                 .Select(x => (x.p, x.Name!));
 
+        /// <summary>
+        /// Strings stay strings: only a model's DateTime property turns one back into a date.
+        /// </summary>
+        public static JObject Read(string path)
+        {
+            using var reader = new JsonTextReader(new StringReader(File.ReadAllText(path))) { DateParseHandling = DateParseHandling.None };
+            return JObject.Load(reader);
+        }
+
         public static JToken ToToken(object? value)
         {
             switch (value)
@@ -288,6 +299,9 @@ namespace Google.Cloud.Firestore
                 foreach (JToken item in array) list.Add(FromToken(item, itemType));
                 return list;
             }
+
+            if ((Nullable.GetUnderlyingType(type) ?? type) == typeof(DateTime) && token.Type == JTokenType.String)
+                return DateTime.Parse((string)token!, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
 
             return token.ToObject(type);
         }

@@ -1,6 +1,8 @@
 using System;
 using System.Threading.Tasks;
+using Newtonsoft.Json;
 using SyveRio.Helpers;
+using SyveRio.Models;
 using SyveRio.Services;
 using Xunit;
 
@@ -90,6 +92,21 @@ namespace SyveRio.Tests
             Assert.False(await Auth.VerifyDeviceSessionOnline());
             Assert.Null(Auth.CurrentUser);
             Assert.False(await Auth.CheckOfflineSession());
+        }
+
+        [Fact]
+        public async Task StartUp_StoredSessionOfAnotherComputer_KeptForAdminsOnly()
+        {
+            var cache = new CacheService();
+            var stored = new UserModel { Uid = "u" + Guid.NewGuid().ToString("N"), Role = "student", DeviceId = "another-computer" };
+            cache.CacheData("current_user", JsonConvert.SerializeObject(stored));
+            Assert.False(await Auth.CheckOfflineSession());
+
+            stored.Role = "admin";
+            cache.CacheData("current_user", JsonConvert.SerializeObject(stored));
+            Assert.True(await Auth.CheckOfflineSession());
+            Assert.Equal(stored.Uid, Auth.CurrentUser!.Uid);
+            Auth.SignOut();
         }
 
         [Fact]

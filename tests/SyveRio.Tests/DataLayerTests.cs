@@ -19,21 +19,23 @@ namespace SyveRio.Tests
             string category = "cat_" + Guid.NewGuid().ToString("N");
             var second = new CourseModel { Title = "B", CategoryId = category, Order = 2, IsActive = true,
                 Qualities = new List<VideoQuality> { new VideoQuality { QualityName = "720p", HlsUrl = "http://x/720.m3u8" } } };
-            var first = new CourseModel { Title = "A", CategoryId = category, Order = 1, IsActive = true };
+            // A title that looks like a date stays the text it was.
+            var first = new CourseModel { Title = "2026-03-01T09:00:00", CategoryId = category, Order = 1, IsActive = true };
             var hidden = new CourseModel { Title = "hidden", CategoryId = category, Order = 0, IsActive = false };
             var other = new CourseModel { Title = "other", CategoryId = category + "_x", Order = 0, IsActive = true };
             foreach (var c in new[] { second, first, hidden, other }) Assert.True(await Db.SaveCourse(c));
             Assert.False(string.IsNullOrEmpty(second.Id));
 
             var listed = await Db.GetCoursesByCategory(category);
-            Assert.Equal(new[] { "A", "B" }, listed.Select(c => c.Title));
+            Assert.Equal(new[] { "2026-03-01T09:00:00", "B" }, listed.Select(c => c.Title));
             Assert.Equal(second.Id, listed[1].Id);
+            Assert.Equal((second.CreatedAt, DateTimeKind.Utc), (listed[1].CreatedAt, listed[1].CreatedAt!.Value.Kind));
             Assert.Equal("720p", listed[1].GetEffectiveQualities().Single().QualityName);
 
             second.Title = "B2";
             Assert.True(await Db.SaveCourse(second));
             listed = await Db.GetCoursesByCategory(category);
-            Assert.Equal(new[] { "A", "B2" }, listed.Select(c => c.Title));
+            Assert.Equal(new[] { "2026-03-01T09:00:00", "B2" }, listed.Select(c => c.Title));
 
             Assert.True(await Db.DeleteCourse(first.Id));
             Assert.Equal(new[] { second.Id }, (await Db.GetCoursesByCategory(category)).Select(c => c.Id));

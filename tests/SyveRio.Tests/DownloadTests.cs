@@ -77,7 +77,30 @@ namespace SyveRio.Tests
             Assert.Equal("deleted", deleted);
             Assert.Null(Downloads.GetTask(id));
             Assert.False(Directory.Exists(Path.Combine(Downloads.DownloadBaseDir, id)));
-            Assert.DoesNotContain(id, File.ReadAllText(Path.Combine(Downloads.DownloadBaseDir, "tasks.json")));
+            // The task list is kept out of the folder LocalHttpServer serves.
+            Assert.False(File.Exists(Path.Combine(Downloads.DownloadBaseDir, "tasks.json")));
+            Assert.DoesNotContain(id, File.ReadAllText(Path.Combine(Path.GetDirectoryName(Downloads.DownloadBaseDir)!, "tasks.json")));
+        }
+
+        [Fact]
+        public async Task ResumeOfWholeFile_EndsCompleted()
+        {
+            string id = "whole_" + Guid.NewGuid().ToString("N");
+            await Downloads.StartDownload(id, _source.BaseUrl + "video.mp4");
+            var task = Downloads.GetTask(id)!;
+
+            // Paused just as the last chunk arrived.
+            task.Status = "paused";
+            await Downloads.StartDownload(id, _source.BaseUrl + "video.mp4");
+            Assert.Equal("completed", task.Status);
+
+            // The whole file on disk with no saved length: the source answers 416 for the rest.
+            string copy = "whole_" + Guid.NewGuid().ToString("N");
+            Directory.CreateDirectory(Path.Combine(Downloads.DownloadBaseDir, copy));
+            File.Copy(task.FilePath, Path.Combine(Downloads.DownloadBaseDir, copy, "video.mp4"));
+            await Downloads.StartDownload(copy, _source.BaseUrl + "video.mp4");
+            Assert.Equal("completed", Downloads.GetTask(copy)!.Status);
+            Assert.Equal(_source.Video, await Served(copy));
         }
 
         [Fact]

@@ -8,7 +8,7 @@ namespace SyveRio.Tests
 {
     /// <summary>
     /// A loopback source of lesson files: a generated MP4 with Range support, sent slowly enough
-    /// to be paused, and an HLS master playlist with one variant, a key and three segments.
+    /// to be paused (416 for a range past its end), and an HLS master playlist with one variant, a key and three segments.
     /// </summary>
     public sealed class TestMediaServer : IDisposable
     {
@@ -54,6 +54,13 @@ namespace SyveRio.Tests
                         if (range != null)
                         {
                             start = long.Parse(range.Replace("bytes=", "").TrimEnd('-'));
+                            if (start >= Video.Length)
+                            {
+                                // As real servers answer a range past the end.
+                                res.StatusCode = 416;
+                                res.AddHeader("Content-Range", $"bytes */{Video.Length}");
+                                break;
+                            }
                             res.StatusCode = 206;
                             res.AddHeader("Content-Range", $"bytes {start}-{Video.Length - 1}/{Video.Length}");
                         }
