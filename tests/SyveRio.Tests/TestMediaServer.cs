@@ -7,8 +7,9 @@ using System.Threading.Tasks;
 namespace SyveRio.Tests
 {
     /// <summary>
-    /// A loopback source of lesson files: a generated MP4 with Range support, sent slowly enough
-    /// to be paused (416 for a range past its end), and an HLS master playlist with one variant, a key and three segments.
+    /// A loopback source of lesson files: a generated MP4 with Range support (416 past its end),
+    /// sent slowly enough to be paused, and an HLS master playlist with one variant, a key and
+    /// three segments.
     /// </summary>
     public sealed class TestMediaServer : IDisposable
     {
