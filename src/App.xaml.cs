@@ -17,7 +17,8 @@ namespace SyveRio
     {
         /// <summary>
         /// Runs as async void, so anything thrown after an await lands in the dispatcher handler;
-        /// the catch below routes startup failures to the log instead.
+        /// the catch below routes startup failures to the log instead, then ends the app, since
+        /// no window is open to keep or close it.
         /// </summary>
         protected override async void OnStartup(StartupEventArgs e)
         {
@@ -98,6 +99,7 @@ namespace SyveRio
             catch (Exception ex)
             {
                 LogException(ex, "AppStartupLogic");
+                Shutdown();
             }
         }
 

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Collections.Generic;
 
@@ -22,6 +23,8 @@ namespace SyveRio.Services
         private System.Threading.Timer? _monitorTimer;
         private bool _isMonitoring = false;
         private bool _hasViolation = false;
+        // 1 while a scan runs; a tick that finds it set is skipped, so slow scans never overlap.
+        private int _scanning;
 
         [DllImport("user32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
         static extern int GetWindowText(IntPtr hWnd, System.Text.StringBuilder lpString, int nMaxCount);
@@ -62,8 +65,8 @@ namespace SyveRio.Services
         public string ViolationMessage => _violationMessage;
 
         /// <summary>
-        /// Matched as lowercase substrings of the process name, not as exact names. "obs" therefore
-        /// also matches "obs64" and any process whose name contains it.
+        /// Matched against the whole lowercase process name, so "action" flags the recorder of
+        /// that name but not "transaction"; each variant such as "obs64" is listed itself.
         /// </summary>
         private readonly string[] _processBlacklist = new[]
         {
@@ -134,6 +137,7 @@ namespace SyveRio.Services
         private void CheckProtectionCallback(object? state)
         {
             if (!_isMonitoring) return;
+            if (Interlocked.Exchange(ref _scanning, 1) == 1) return;
 
             try
             {
@@ -153,6 +157,10 @@ namespace SyveRio.Services
             catch (Exception ex)
             {
                 Console.WriteLine($"[AudioProtection] Monitor error: {ex.Message}");
+            }
+            finally
+            {
+                Volatile.Write(ref _scanning, 0);
             }
         }
 
@@ -192,7 +200,7 @@ namespace SyveRio.Services
                     if (p.Id == currentPid) continue; // Exclude our app
 
                     string name = p.ProcessName.ToLower();
-                    if (_processBlacklist.Any(b => name.Contains(b)))
+                    if (_processBlacklist.Contains(name))
                     {
                         return p.ProcessName;
                     }
@@ -205,11 +213,11 @@ namespace SyveRio.Services
                         string title = GetSafeMainWindowTitle(hWnd).ToLower();
                         if (!string.IsNullOrEmpty(title))
                         {
-                            if (title.Contains("obs studio") || title.Contains("bandicam") || title.Contains("camtasia") ||
-                                title.Contains("screencast") || title.Contains("screen recorder") || title.Contains("screen recording") ||
-                                title.Contains("sharex") || title.Contains("movavi") || title.Contains("filmora") ||
-                                title.Contains("captura") || title.Contains("loom") || title.Contains("snagit") || title.Contains("activepresenter") ||
-                                title.Contains("streamlabs obs") || title.Contains("icecream screen recorder"))
+                            if (ContainsWord(title, "obs studio") || ContainsWord(title, "bandicam") || ContainsWord(title, "camtasia") ||
+                                ContainsWord(title, "screencast") || ContainsWord(title, "screen recorder") || ContainsWord(title, "screen recording") ||
+                                ContainsWord(title, "sharex") || ContainsWord(title, "movavi") || ContainsWord(title, "filmora") ||
+                                ContainsWord(title, "captura") || ContainsWord(title, "loom") || ContainsWord(title, "snagit") || ContainsWord(title, "activepresenter") ||
+                                ContainsWord(title, "streamlabs obs") || ContainsWord(title, "icecream screen recorder"))
                             {
                                 return $"{p.ProcessName} ({title})";
                             }
@@ -241,7 +249,7 @@ namespace SyveRio.Services
                     if (p.Id == currentPid) continue;
 
                     string name = p.ProcessName.ToLower();
-                    bool offending = _processBlacklist.Any(b => name.Contains(b));
+                    bool offending = _processBlacklist.Contains(name);
 
                     if (!offending)
                     {
@@ -251,11 +259,11 @@ namespace SyveRio.Services
                             string title = GetSafeMainWindowTitle(hWnd).ToLower();
                             if (!string.IsNullOrEmpty(title))
                             {
-                                if (title.Contains("obs studio") || title.Contains("bandicam") || title.Contains("camtasia") ||
-                                    title.Contains("screencast") || title.Contains("screen recorder") || title.Contains("screen recording") ||
-                                    title.Contains("sharex") || title.Contains("movavi") || title.Contains("filmora") ||
-                                    title.Contains("captura") || title.Contains("loom") || title.Contains("snagit") || title.Contains("activepresenter") ||
-                                    title.Contains("streamlabs obs") || title.Contains("icecream screen recorder"))
+                                if (ContainsWord(title, "obs studio") || ContainsWord(title, "bandicam") || ContainsWord(title, "camtasia") ||
+                                    ContainsWord(title, "screencast") || ContainsWord(title, "screen recorder") || ContainsWord(title, "screen recording") ||
+                                    ContainsWord(title, "sharex") || ContainsWord(title, "movavi") || ContainsWord(title, "filmora") ||
+                                    ContainsWord(title, "captura") || ContainsWord(title, "loom") || ContainsWord(title, "snagit") || ContainsWord(title, "activepresenter") ||
+                                    ContainsWord(title, "streamlabs obs") || ContainsWord(title, "icecream screen recorder"))
                                 {
                                     offending = true;
                                 }
@@ -280,6 +288,12 @@ namespace SyveRio.Services
             }
             return closed;
         }
+
+        /// <summary>
+        /// Whole words only, so a title such as "Bloomberg" does not match "loom".
+        /// </summary>
+        private static bool ContainsWord(string text, string word) =>
+            Regex.IsMatch(text, $@"\b{Regex.Escape(word)}\b");
 
         /// <summary>
         /// Raises the event only when the flag or the message actually changes, so the

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
@@ -111,9 +112,6 @@ namespace SyveRio.Services
 
                     response.ContentType = GetMimeType(filePath);
                     response.ContentLength64 = fileData.Length;
-                    response.AddHeader("Access-Control-Allow-Origin", "*");
-                    response.AddHeader("Access-Control-Allow-Headers", "*");
-                    response.AddHeader("Access-Control-Allow-Methods", "GET, OPTIONS");
 
                     await response.OutputStream.WriteAsync(fileData, 0, fileData.Length);
                 }
@@ -125,7 +123,9 @@ namespace SyveRio.Services
             catch (Exception ex)
             {
                 Console.WriteLine($"[LocalServer] Error handling request: {ex.Message}");
-                response.StatusCode = (int)HttpStatusCode.InternalServerError;
+                // Once the body has started (e.g. the player dropped the connection), the status
+                // can no longer be set.
+                try { response.StatusCode = (int)HttpStatusCode.InternalServerError; } catch (InvalidOperationException) { }
             }
             finally
             {
@@ -141,7 +141,7 @@ namespace SyveRio.Services
             if (normalized.StartsWith(basePathNorm, StringComparison.OrdinalIgnoreCase))
             {
                 string relative = normalized.Substring(basePathNorm.Length).TrimStart('/');
-                return $"http://127.0.0.1:{_port}/{relative}";
+                return $"http://127.0.0.1:{_port}/{string.Join("/", relative.Split('/').Select(Uri.EscapeDataString))}";
             }
 
             return normalized;

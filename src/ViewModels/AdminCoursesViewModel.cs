@@ -142,12 +142,15 @@ namespace SyveRio.ViewModels
         /// </summary>
         private async Task LoadCourses()
         {
-            if (string.IsNullOrEmpty(SelectedCategory.Key)) return;
+            string categoryId = SelectedCategory.Key;
+            if (string.IsNullOrEmpty(categoryId)) return;
 
             IsLoading = true;
             try
             {
-                var fetched = await FirebaseService.Instance.GetCoursesByCategory(SelectedCategory.Key);
+                var fetched = await FirebaseService.Instance.GetCoursesByCategory(categoryId);
+                // Dropped when another category was selected meanwhile.
+                if (categoryId != SelectedCategory.Key) return;
                 // Cleared only after the fetch returns, so a failed fetch does not leave the list
                 // empty.
                 Courses.Clear();
@@ -162,7 +165,7 @@ namespace SyveRio.ViewModels
             }
             finally
             {
-                IsLoading = false;
+                if (categoryId == SelectedCategory.Key) IsLoading = false;
             }
         }
 

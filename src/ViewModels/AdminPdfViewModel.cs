@@ -102,12 +102,15 @@ namespace SyveRio.ViewModels
         /// </summary>
         private async Task LoadPdfs()
         {
-            if (string.IsNullOrEmpty(SelectedCategory.Key)) return;
+            string categoryId = SelectedCategory.Key;
+            if (string.IsNullOrEmpty(categoryId)) return;
 
             IsLoading = true;
             try
             {
-                var fetched = await FirebaseService.Instance.GetPdfFilesByCategory(SelectedCategory.Key);
+                var fetched = await FirebaseService.Instance.GetPdfFilesByCategory(categoryId);
+                // Dropped when another category was selected meanwhile.
+                if (categoryId != SelectedCategory.Key) return;
                 // Cleared only after the awaited fetch succeeds.
                 PdfFiles.Clear();
                 foreach (var p in fetched.OrderBy(p => p.Order))
@@ -121,7 +124,7 @@ namespace SyveRio.ViewModels
             }
             finally
             {
-                IsLoading = false;
+                if (categoryId == SelectedCategory.Key) IsLoading = false;
             }
         }
 

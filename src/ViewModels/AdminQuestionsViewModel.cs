@@ -118,12 +118,15 @@ namespace SyveRio.ViewModels
         {
             // This guard also protects the refresh command, which can run while no category is
             // selected.
-            if (string.IsNullOrEmpty(SelectedCategory.Key)) return;
+            string categoryId = SelectedCategory.Key;
+            if (string.IsNullOrEmpty(categoryId)) return;
 
             IsLoading = true;
             try
             {
-                var data = await FirebaseService.Instance.GetQuestionsByCategory(SelectedCategory.Key);
+                var data = await FirebaseService.Instance.GetQuestionsByCategory(categoryId);
+                // Dropped when another category was selected meanwhile.
+                if (categoryId != SelectedCategory.Key) return;
                 Questions.Clear();
                 // OrderBy is stable, so exams with equal Order keep the order in which the service
                 // returned them.
@@ -138,7 +141,7 @@ namespace SyveRio.ViewModels
             }
             finally
             {
-                IsLoading = false;
+                if (categoryId == SelectedCategory.Key) IsLoading = false;
             }
         }
 

@@ -118,13 +118,14 @@ namespace SyveRio.ViewModels
         private void ExecuteAddBanner()
         {
             if (string.IsNullOrWhiteSpace(NewBannerUrl)) return;
-            if (!NewBannerUrl.StartsWith("http://") && !NewBannerUrl.StartsWith("https://"))
+            string url = NewBannerUrl.Trim();
+            if (!url.StartsWith("http://") && !url.StartsWith("https://"))
             {
                 MessageBox.Show("يرجى إدخال رابط صورة صحيح يبدأ بـ http أو https", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
             // The same URL can be added more than once.
-            Banners.Add(NewBannerUrl.Trim());
+            Banners.Add(url);
             NewBannerUrl = string.Empty;
         }
 

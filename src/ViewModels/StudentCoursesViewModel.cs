@@ -34,7 +34,8 @@ namespace SyveRio.ViewModels
                     if (!string.IsNullOrEmpty(value.Key))
                     {
                         // Not awaited; a new category can be selected while a previous load is
-                        // still running, and whichever finishes last fills the list.
+                        // still running, and a load whose category is no longer selected drops
+                        // its result.
                         LoadCourses(value.Key);
                     }
                 }
@@ -105,6 +106,7 @@ namespace SyveRio.ViewModels
             try
             {
                 var courses = await _firebaseService.GetCoursesByCategory(categoryId);
+                if (SelectedCategory.Key != categoryId) return;
                 // An empty or null server result leaves the cached list on screen and does not
                 // overwrite the cache.
                 if (courses != null && courses.Count > 0)
@@ -121,7 +123,7 @@ namespace SyveRio.ViewModels
             }
             finally
             {
-                IsLoading = false;
+                if (SelectedCategory.Key == categoryId) IsLoading = false;
             }
         }
 
@@ -130,6 +132,7 @@ namespace SyveRio.ViewModels
             try
             {
                 var courses = await _firebaseService.GetCoursesByCategory(categoryId);
+                if (SelectedCategory.Key != categoryId) return;
                 if (courses != null && courses.Count > 0)
                 {
                     UpdateCoursesList(courses);

@@ -37,8 +37,8 @@ namespace SyveRio.ViewModels
             {
                 if (SetProperty(ref _selectedCategory, value))
                 {
-                    // Each category change starts a new load without cancelling the previous one,
-                    // so two loads can overlap and the later finisher wins the lists.
+                    // Each category change starts a new load without cancelling the previous one;
+                    // a load whose category is no longer selected drops its results.
                     _ = LoadData();
                 }
             }
@@ -93,7 +93,10 @@ namespace SyveRio.ViewModels
                 var cachedSettingsJson = _cacheService.GetCachedData(SettingsCacheKey);
                 if (!string.IsNullOrEmpty(cachedSettingsJson))
                 {
-                    var cachedSettings = JsonConvert.DeserializeObject<AppSettingsModel>(cachedSettingsJson);
+                    // A damaged cache file is skipped, so the server request below still runs.
+                    AppSettingsModel? cachedSettings = null;
+                    try { cachedSettings = JsonConvert.DeserializeObject<AppSettingsModel>(cachedSettingsJson); }
+                    catch (Exception ex) { Console.WriteLine("Error parsing cached settings in Files: " + ex.Message); }
                     if (cachedSettings != null)
                     {
                         Settings = cachedSettings;
@@ -108,7 +111,10 @@ namespace SyveRio.ViewModels
                     _cacheService.CacheData(SettingsCacheKey, JsonConvert.SerializeObject(s));
                 }
             }
-            catch (Exception) { }
+            catch (Exception ex)
+            {
+                Console.WriteLine("Error loading settings in Files: " + ex.Message);
+            }
         }
 
         private void ExecuteOpenWhatsapp()
@@ -128,8 +134,9 @@ namespace SyveRio.ViewModels
 
                 Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                MessageBox.Show("عذراً، لم نتمكن من فتح الواتساب: " + ex.Message, "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
@@ -176,12 +183,14 @@ namespace SyveRio.ViewModels
 
                 // Load from server
                 var pdfs = await FirebaseService.Instance.GetPdfFilesByCategory(categoryId);
+                if (SelectedCategory.Key != categoryId) return;
                 // Server results replace the cached lists wholesale; an exception here skips the
                 // cache write, so the old cache stays for the next load.
                 UpdatePdfList(pdfs);
                 _cacheService.CacheData(pdfCacheKey, JsonConvert.SerializeObject(pdfs));
 
                 var questions = await FirebaseService.Instance.GetQuestionsByCategory(categoryId);
+                if (SelectedCategory.Key != categoryId) return;
                 UpdateQuestionList(questions);
                 _cacheService.CacheData(questionCacheKey, JsonConvert.SerializeObject(questions));
             }
@@ -191,7 +200,7 @@ namespace SyveRio.ViewModels
             }
             finally
             {
-                IsLoading = false;
+                if (SelectedCategory.Key == categoryId) IsLoading = false;
             }
         }
 

@@ -174,7 +174,10 @@ namespace SyveRio.ViewModels
             bool hasCache = false;
             if (!string.IsNullOrEmpty(cachedSettingsJson))
             {
-                var cachedSettings = JsonConvert.DeserializeObject<AppSettingsModel>(cachedSettingsJson);
+                // A damaged cache file is skipped, so the server request below still runs.
+                AppSettingsModel? cachedSettings = null;
+                try { cachedSettings = JsonConvert.DeserializeObject<AppSettingsModel>(cachedSettingsJson); }
+                catch (Exception ex) { Console.WriteLine("Error parsing cached settings in Home: " + ex.Message); }
                 if (cachedSettings != null)
                 {
                     Settings = cachedSettings;

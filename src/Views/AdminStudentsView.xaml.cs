@@ -34,6 +34,9 @@ namespace SyveRio.Views
         [DllImport("user32.dll", SetLastError = true)]
         private static extern IntPtr SetClipboardData(uint uFormat, IntPtr hMem);
 
+        [DllImport("kernel32.dll", SetLastError = true)]
+        private static extern IntPtr GlobalFree(IntPtr hMem);
+
         public AdminStudentsView()
         {
             InitializeComponent();
@@ -112,7 +115,10 @@ namespace SyveRio.Views
 
                 IntPtr lpMem = GlobalLock(hGlobal);
                 if (lpMem == IntPtr.Zero)
+                {
+                    GlobalFree(hGlobal);
                     return false;
+                }
 
                 // كتابة النص في ذاكرة الحافظة بصيغة Unicode
                 Marshal.Copy(text.ToCharArray(), 0, lpMem, text.Length);
@@ -122,12 +128,15 @@ namespace SyveRio.Views
                 // The block has to be unlocked before ownership passes to the clipboard.
                 GlobalUnlock(hGlobal);
 
+                // Until SetClipboardData succeeds the block is still ours, so a failure frees it;
+                // once it succeeds, the system owns hGlobal.
                 // CF_UNICODETEXT = 13
                 if (SetClipboardData(13, hGlobal) == IntPtr.Zero)
+                {
+                    GlobalFree(hGlobal);
                     return false;
+                }
 
-                // Once SetClipboardData succeeds, the system owns hGlobal, so it is not freed
-                // here.
                 return true;
             }
             catch

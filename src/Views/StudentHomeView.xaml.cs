@@ -29,6 +29,10 @@ namespace SyveRio.Views
         /// new view model arrives.
         /// </summary>
         private string _lastLoadedVideoUrl = string.Empty;
+        /// <summary>
+        /// Created once: the browser core accepts no other environment after it was initialized.
+        /// </summary>
+        private System.Threading.Tasks.Task<CoreWebView2Environment>? _environmentTask;
 
         public StudentHomeView()
         {
@@ -102,7 +106,7 @@ namespace SyveRio.Views
                 // Browser profile data lives in its own folder under local app data, apart from
                 // the generated page written below.
                 string userDataFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SyveRio", "WebView2Data_Intro");
-                var env = await CoreWebView2Environment.CreateAsync(null, userDataFolder, null);
+                var env = await (_environmentTask ??= CoreWebView2Environment.CreateAsync(null, userDataFolder, null));
 
                 string videoId = ExtractVideoId(videoUrlPropertyValue);
                 // An unrecognised or empty URL still creates the browser core so the page can be

@@ -45,6 +45,9 @@ namespace SyveRio.Tests
             Assert.Equal(_source.Video.Length, onDisk.Length);
             Assert.NotEqual(_source.Video, onDisk);
             Assert.Equal(_source.Video, await Served(id));
+            // Only the player reads the loopback server; web pages get no cross-origin access.
+            using var response = await Http.GetAsync(LocalHttpServer.Instance.ToLocalUrl(task.FilePath));
+            Assert.False(response.Headers.Contains("Access-Control-Allow-Origin"));
         }
 
         [Fact]
@@ -135,21 +138,29 @@ namespace SyveRio.Tests
         [Fact]
         public void RecordingTool_IsReportedWhileItRuns()
         {
-            string fake = Path.Combine(Path.GetTempPath(), "rec-" + Guid.NewGuid().ToString("N"), "obs64");
-            Directory.CreateDirectory(Path.GetDirectoryName(fake)!);
-            File.Copy("/usr/bin/sleep", fake);
-            File.SetUnixFileMode(fake, UnixFileMode.UserRead | UnixFileMode.UserExecute);
-            using var recorder = Process.Start(fake, "30");
+            string dir = Path.Combine(Path.GetTempPath(), "rec-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            Process Run(string name)
+            {
+                File.Copy("/usr/bin/sleep", Path.Combine(dir, name));
+                File.SetUnixFileMode(Path.Combine(dir, name), UnixFileMode.UserRead | UnixFileMode.UserExecute);
+                return Process.Start(Path.Combine(dir, name), "30");
+            }
+            // A name that merely contains a listed word ("action") is not a recorder.
+            using var unrelated = Run("transaction");
+            using var recorder = Run("obs64");
             try
             {
                 var (blocked, message) = AudioProtectionService.Instance.CheckCurrentStatus();
                 Assert.True(blocked);
                 Assert.Contains("obs64", message);
+                recorder.Kill();
+                recorder.WaitForExit();
+                Assert.False(AudioProtectionService.Instance.CheckCurrentStatus().IsBlocked);
             }
             finally
             {
-                recorder.Kill();
-                recorder.WaitForExit();
+                foreach (var p in new[] { unrelated, recorder }) { if (!p.HasExited) p.Kill(); p.WaitForExit(); }
             }
         }
     }
