@@ -186,7 +186,7 @@ namespace SyveRio.Services
             List<CourseModel> courses = new List<CourseModel>();
             try
             {
-                QuerySnapshot snapshot = await _db.collection("courses")
+                QuerySnapshot snapshot = await _db.Collection("courses")
                     .WhereEqualTo("categoryId", categoryId)
                     .OrderBy("order")
                     .GetSnapshotAsync();
@@ -260,7 +260,7 @@ namespace SyveRio.Services
             List<PdfFileModel> pdfs = new List<PdfFileModel>();
             try
             {
-                QuerySnapshot snapshot = await _db.collection("pdf_files")
+                QuerySnapshot snapshot = await _db.Collection("pdf_files")
                     .WhereEqualTo("categoryId", categoryId)
                     .OrderBy("order")
                     .GetSnapshotAsync();
@@ -291,7 +291,7 @@ namespace SyveRio.Services
             List<QuestionModel> questions = new List<QuestionModel>();
             try
             {
-                QuerySnapshot snapshot = await _db.collection("questions")
+                QuerySnapshot snapshot = await _db.Collection("questions")
                     .WhereEqualTo("categoryId", categoryId)
                     .OrderBy("order")
                     .GetSnapshotAsync();
@@ -467,10 +467,5 @@ namespace SyveRio.Services
                 return false;
             }
         }
-    }
-
-    internal static class FirestoreDbExtensions
-    {
-        public static CollectionReference collection(this FirestoreDb db, string path) => db.Collection(path);
     }
 }
