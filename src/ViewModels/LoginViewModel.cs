@@ -148,7 +148,7 @@ namespace SyveRio.ViewModels
             }
             else if (message == "DEVICE_MISMATCH")
             {
-                var deviceErrorWindow = new SyveRio.Views.DeviceMismatchView();
+                var deviceErrorWindow = new DeviceMismatchView();
                 deviceErrorWindow.Show();
                 App.Current.MainWindow.Close();
                 App.Current.MainWindow = deviceErrorWindow;
@@ -200,7 +200,7 @@ namespace SyveRio.ViewModels
                     }
                     else if (message == "DEVICE_MISMATCH")
                     {
-                        var deviceErrorWindow = new SyveRio.Views.DeviceMismatchView();
+                        var deviceErrorWindow = new DeviceMismatchView();
                         deviceErrorWindow.Show();
                         App.Current.MainWindow.Close();
                         App.Current.MainWindow = deviceErrorWindow;

@@ -90,7 +90,7 @@ namespace SyveRio.ViewModels
             {
                 try
                 {
-                    var cachedCourses = Newtonsoft.Json.JsonConvert.DeserializeObject<System.Collections.Generic.List<CourseModel>>(cachedData);
+                    var cachedCourses = Newtonsoft.Json.JsonConvert.DeserializeObject<List<CourseModel>>(cachedData);
                     if (cachedCourses != null)
                     {
                         UpdateCoursesList(cachedCourses);
@@ -159,7 +159,7 @@ namespace SyveRio.ViewModels
                 Courses.Clear();
                 // Sorted by Order so cached and server lists show in the same sequence whatever
                 // order they arrive in.
-                foreach (var course in list.OrderBy((CourseModel c) => c.Order))
+                foreach (var course in list.OrderBy(c => c.Order))
                 {
                     Courses.Add(new CourseItemViewModel(course));
                 }
