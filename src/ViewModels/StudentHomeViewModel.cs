@@ -320,11 +320,6 @@ namespace SyveRio.ViewModels
             var url = Settings.IntroVideoUrl;
             if (string.IsNullOrEmpty(url))
             {
-                url = "";
-            }
-
-            if (string.IsNullOrEmpty(url))
-            {
                 // about:blank keeps the bound Uri non-null when no video is configured or the URL
                 // cannot be parsed.
                 EmbedVideoUrlUri = new Uri("about:blank");

@@ -97,18 +97,18 @@ namespace SyveRio.Views
         {
             try
             {
-                string videoUrlPropertyValue = vm.IntroVideoUrl;
+                string videoUrl = vm.IntroVideoUrl;
                 
                 // Skip reloading if the same URL is already loaded
-                if (_lastLoadedVideoUrl == videoUrlPropertyValue) return;
-                _lastLoadedVideoUrl = videoUrlPropertyValue;
+                if (_lastLoadedVideoUrl == videoUrl) return;
+                _lastLoadedVideoUrl = videoUrl;
 
                 // Browser profile data lives in its own folder under local app data, apart from
                 // the generated page written below.
                 string userDataFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SyveRio", "WebView2Data_Intro");
                 var env = await (_environmentTask ??= CoreWebView2Environment.CreateAsync(null, userDataFolder, null));
 
-                string videoId = ExtractVideoId(videoUrlPropertyValue);
+                string videoId = ExtractVideoId(videoUrl);
                 // An unrecognised or empty URL still creates the browser core so the page can be
                 // blanked and the handlers attached.
                 if (string.IsNullOrEmpty(videoId))
@@ -276,10 +276,7 @@ iframe {{ position: absolute; top: 0; left: 0; width: 100%; height: 100%; border
             {
                 // Layout is restored unconditionally, so an exit without a prior entry still
                 // resets every element to its fixed defaults.
-                if (_isFullScreenState)
-                {
-                    _isFullScreenState = false;
-                }
+                _isFullScreenState = false;
 
                 // 1. Restore window chrome and sidebar
                 if (headerBorder != null) headerBorder.Visibility = Visibility.Visible;
