@@ -27,7 +27,7 @@ namespace SyveRio.ViewModels
                 // LoadQuestions reports its own errors in a message box.
                 if (SetProperty(ref _selectedCategory, value) && !string.IsNullOrEmpty(value.Key))
                 {
-                    LoadQuestions();
+                    _ = LoadQuestions();
                 }
             }
         }

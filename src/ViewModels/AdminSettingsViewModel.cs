@@ -72,7 +72,7 @@ namespace SyveRio.ViewModels
             RefreshCommand = new RelayCommand(async () => await LoadSettings());
 
             // التحميل المبدئي
-            LoadSettings();
+            _ = LoadSettings();
         }
 
         private async Task LoadSettings()

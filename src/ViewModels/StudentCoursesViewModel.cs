@@ -36,7 +36,7 @@ namespace SyveRio.ViewModels
                         // Not awaited; a new category can be selected while a previous load is
                         // still running, and a load whose category is no longer selected drops
                         // its result.
-                        LoadCourses(value.Key);
+                        _ = LoadCourses(value.Key);
                     }
                 }
             }
@@ -69,7 +69,7 @@ namespace SyveRio.ViewModels
             // background without the loading indicator.
             if (_lastLoadedCategoryId == categoryId && Courses.Count > 0)
             {
-                LoadCoursesSilent(categoryId);
+                _ = LoadCoursesSilent(categoryId);
                 return;
             }
 
